@@ -190,7 +190,7 @@ namespace fenrivo
         }
 
         static string last_perr;
-        static DateTime last_perr_ts;
+        static DateTime last_perr_ts = DateTime.Now.ToUniversalTime();
 
         static string perr_path()
         {
