@@ -46,15 +46,30 @@ namespace fenrivo.tests
             Assert.Contains("DEBUG debug under debug", text);
         }
 
+        // points TEMP, ProgramFiles and LOCALAPPDATA at new temporary folders for the test
+        static void in_temp_dirs(Action<string, string, string> test)
+        {
+            var saved = new[] { conf.env_temp, conf.env_program_files, conf.env_local_app_data };
+            conf.env_temp = log_fixture.temp_dir();
+            conf.env_program_files = log_fixture.temp_dir();
+            conf.env_local_app_data = log_fixture.temp_dir();
+            try
+            {
+                test(conf.env_temp, conf.env_program_files, conf.env_local_app_data);
+            }
+            finally
+            {
+                conf.monitor = null;
+                conf.env_temp = saved[0];
+                conf.env_program_files = saved[1];
+                conf.env_local_app_data = saved[2];
+            }
+        }
+
         [Fact]
         public void install_log_eof_is_the_tail_from_its_first_whole_line()
         {
-            var temp = log_fixture.temp_dir();
-            var saved = new[] { conf.env_temp, conf.env_program_files, conf.env_local_app_data };
-            conf.env_temp = temp;
-            conf.env_program_files = null;
-            conf.env_local_app_data = null;
-            try
+            in_temp_dirs((temp, program_files, local_app_data) =>
             {
                 var lines = "";
                 for (var i = 1000; i < 1600; i++)
@@ -65,26 +80,13 @@ namespace fenrivo.tests
                 Assert.EndsWith("line 1599\n", tail);
                 Assert.InRange(tail.Length, 4096 - 10, 4096);
                 Assert.Equal("line 1599\n", log.get_install_log_eof(15));
-            }
-            finally
-            {
-                conf.env_temp = saved[0];
-                conf.env_program_files = saved[1];
-                conf.env_local_app_data = saved[2];
-            }
+            });
         }
 
         [Fact]
         public void install_log_eof_reads_the_first_log_that_exists()
         {
-            var temp = log_fixture.temp_dir();
-            var program_files = log_fixture.temp_dir();
-            var local_app_data = log_fixture.temp_dir();
-            var saved = new[] { conf.env_temp, conf.env_program_files, conf.env_local_app_data };
-            conf.env_temp = temp;
-            conf.env_program_files = program_files;
-            conf.env_local_app_data = local_app_data;
-            try
+            in_temp_dirs((temp, program_files, local_app_data) =>
             {
                 Assert.Null(log.get_install_log_eof(0));
                 // the same paths as the setup's, which hold backslashes on Windows
@@ -100,14 +102,7 @@ namespace fenrivo.tests
                 conf.monitor = "1";
                 File.WriteAllText(Path.Combine(temp, "fenrivo.log"), "head\nmonitor\n");
                 Assert.Equal("monitor\n", log.get_install_log_eof(0));
-            }
-            finally
-            {
-                conf.monitor = null;
-                conf.env_temp = saved[0];
-                conf.env_program_files = saved[1];
-                conf.env_local_app_data = saved[2];
-            }
+            });
         }
 
         [Fact]
