@@ -58,16 +58,14 @@ namespace fenrivo
                     await wc.DownloadFileTaskAsync(conf.installer_url, installer);
 
                 content_view = new install_ctrl(this);
-                bool installed = false;
                 log.progress_monitor(60 * 1000, (count, last_perr, ms) =>
                 {
-                    if (installed)
+                    if (setup_ended)
                         return true;
                     log.perr("no_progress", "count " + count + " last " + last_perr + " ms " + ms);
                     return false;
                 });
                 int exit_code = await util.run_process_async(installer, "", true, null);
-                installed = true;
                 if (exit_code != 0)
                     throw new Exception("installer exit code " + exit_code);
                 setup_ended = true;
