@@ -53,7 +53,7 @@ namespace fenrivo {
             #line hidden
         }
         
-        private void on_content_view_chaned(object sender, System.Windows.Data.DataTransferEventArgs args)
+        private void on_content_view_changed(object sender, System.Windows.Data.DataTransferEventArgs args)
         {
             if (view.content_view is welcome_ctrl)
                 logo_btn.Visibility = Visibility.Collapsed;
@@ -77,7 +77,7 @@ namespace fenrivo {
                 this.logo_btn = ((System.Windows.Controls.Button)(target));
                 return;
             case 4:
-                ((System.Windows.FrameworkElement)(target)).TargetUpdated += new System.EventHandler<System.Windows.Data.DataTransferEventArgs>(this.on_content_view_chaned);
+                ((System.Windows.FrameworkElement)(target)).TargetUpdated += new System.EventHandler<System.Windows.Data.DataTransferEventArgs>(this.on_content_view_changed);
                 return;
             case 5:
                 this.modal_dialog = ((fenrivo.modal_dialog)(target));
