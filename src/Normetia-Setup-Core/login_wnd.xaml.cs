@@ -48,8 +48,7 @@ async void login_OnClick(object sender, RoutedEventArgs e)
     string url = "https://client.example/client_cgi/win_install_check_plus?email="+
         Uri.EscapeDataString(email.Text);
     try {
-        string r = await util.web_client_string_async(url);
-        string res = r;
+        string res = await util.web_client_string_async(url);
         log.notice("check plus: "+res);
         log.perr("plus_user", email.Text);
         DialogResult = true;
@@ -59,7 +58,7 @@ async void login_OnClick(object sender, RoutedEventArgs e)
         log.err("check_plus error: "+ex.Message);
         var resp = ex.Status==WebExceptionStatus.ProtocolError ?
                 ex.Response as HttpWebResponse : null;
-        if (resp!=null && (int)resp.StatusCode==403)
+        if (resp!=null && resp.StatusCode==HttpStatusCode.Forbidden)
         {
             var resp_stream = resp.GetResponseStream();
             set_error(resp_stream==null ? "Error" :
