@@ -34,7 +34,7 @@ public class WebDownload : WebClient {
 }
 
 public static bool is_64bit_process = IntPtr.Size == 8;
-public static bool is_64bit_os = is_64bit_process ? true : check_is_wow64();
+public static bool is_64bit_os = is_64bit_process || check_is_wow64();
 
 public static int version_cmp(string v1, string v2)
 {
@@ -348,7 +348,7 @@ public static async Task<JObject> get_json_async(string url, bool retry)
         if (!retry)
             return null;
         total += t;
-        await util.sleep_async(t);
+        await sleep_async(t);
     }
 }
 
@@ -367,7 +367,7 @@ public static Task<int> run_process_async(string file, string args,
     bool wait_term, Process proc)
 {
     return Task.Factory.StartNew(() => {
-        var p = proc != null ? proc : new Process();
+        var p = proc ?? new Process();
         p.StartInfo.FileName = file;
         p.StartInfo.Arguments = args;
         log.info("Proc starting "+file+" "+p.StartInfo.Arguments);
@@ -525,7 +525,7 @@ public static void clear_timeout(object o)
 
 public static bool available_after(string version)
 {
-    return util.version_cmp(conf.setup_version, version) >= 0;
+    return version_cmp(conf.setup_version, version) >= 0;
 }
 
 }}
