@@ -49,8 +49,8 @@ namespace fenrivo
             logger.WriteLine(str);
         }
 
-        static System.Text.StringBuilder mem_log = new System.Text.StringBuilder();
-        static System.Text.StringBuilder debug_mem_log = new System.Text.StringBuilder();
+        static StringBuilder mem_log = new StringBuilder();
+        static StringBuilder debug_mem_log = new StringBuilder();
 
     public static void init()
         {
@@ -173,16 +173,15 @@ namespace fenrivo
                         perr = last_perr;
                         ts = last_perr_ts;
                     }
-                    var timeNow = DateTime.Now.ToUniversalTime();
-                    var timeDiff = timeNow.Subtract(ts);
-                    if (timeDiff.TotalMilliseconds < interval)
+                    var time_diff = DateTime.Now.ToUniversalTime().Subtract(ts);
+                    if (time_diff.TotalMilliseconds < interval)
                     {
                         count = 0;
                     }
                     else
                     {
                         count++;
-                        if (cb(count, perr, Convert.ToInt32(timeDiff.TotalMilliseconds)))
+                        if (cb(count, perr, Convert.ToInt32(time_diff.TotalMilliseconds)))
                             break;
                     }
                 }
@@ -215,18 +214,18 @@ namespace fenrivo
                 }
 
                 string exp = (conf.is_browser_install ? "browser.svc" : "vpn.svc") + ".install_mini_" + id;
-                string qsep = "?";
+                string query = "?";
                 string app_id = conf.force_appid ?? "win_normetia.org";
 
-                qsep += "id=" + exp + "&app_id=" + app_id;
+                query += "id=" + exp + "&app_id=" + app_id;
 
                 if (conf.track_download_id != null)
-                    qsep += "&track_download_id=" + conf.track_download_id;
+                    query += "&track_download_id=" + conf.track_download_id;
                 if (conf.browser != null)
-                    qsep += "&browser=" + conf.browser;
+                    query += "&browser=" + conf.browser;
                 if (conf.campaign != null)
-                    qsep += "&campaign=" + conf.campaign;
-                qsep += "&ver=" + conf.normetia_version;
+                    query += "&campaign=" + conf.campaign;
+                query += "&ver=" + conf.normetia_version;
 
                 json_msg.Add("build_version", new JValue(conf.version.ToString()));
                 json_msg.Add("system_info", get_system_info());
@@ -251,7 +250,7 @@ namespace fenrivo
                 if (conf.px != null)
                     json_msg.Add("px", new JValue(conf.px));
 
-                var url = new Uri(perr_path() + qsep);
+                var url = new Uri(perr_path() + query);
                 notice(url.ToString());
 
                 nc.Add("info", json_msg.ToString(Formatting.None));
