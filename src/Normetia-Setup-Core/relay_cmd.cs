@@ -21,11 +21,6 @@ namespace fenrivo
             _can_execute = can_execute;
         }
 
-        public bool can_execute(object param)
-        {
-            return _can_execute == null ? true : _can_execute(param);
-        }
-
         public bool CanExecute(object parameter)
         {
             return _can_execute == null ? true : _can_execute(parameter);
